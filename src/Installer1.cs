@@ -101,19 +101,19 @@ namespace SetupCustomAction
         {
             // Rewrites the host and port of any http(s) URL with a plain alphanumeric host and
             // explicit port, and sets the scheme to http.
-            Regex insertEndpointRegEx1 = new Regex("(https?)://[a-zA-Z0-9]+(:\\d+)");
-            Regex insertEndpointRegEx2 = new Regex("key=\"AuditServer\" value=\"[a-zA-Z0-9]+\"");
-            Regex insertEndpointRegEx3 = new Regex("key=\"AuditPort\" value=\"[0-9]+\"");
-            string replaced = insertEndpointRegEx1.Replace(configContent, string.Format("http://{0}:{1}", server, port));
-            replaced = insertEndpointRegEx2.Replace(replaced, string.Format("key=\"AuditServer\" value=\"{0}\"", server));
-            replaced = insertEndpointRegEx3.Replace(replaced, string.Format("key=\"AuditPort\" value=\"{0}\"", port));
-            Regex insertEndpointRegEx4 = new Regex("key=\"ServiceEndpointServer\" value=\"[a-zA-Z0-9]+\"");
-            replaced = insertEndpointRegEx4.Replace(replaced, string.Format("key=\"ServiceEndpointServer\" value=\"{0}\"", server));
-            Regex insertEndpointRegEx5 = new Regex("key=\"ServiceEndpointPort\" value=\"[0-9]+\"");
-            replaced = insertEndpointRegEx5.Replace(replaced, string.Format("key=\"ServiceEndpointPort\" value=\"{0}\"", port));
+            Regex urlRegEx = new Regex("(https?)://[a-zA-Z0-9]+(:\\d+)");
+            Regex auditServerRegEx = new Regex("key=\"AuditServer\" value=\"[a-zA-Z0-9]+\"");
+            Regex auditPortRegEx = new Regex("key=\"AuditPort\" value=\"[0-9]+\"");
+            string replaced = urlRegEx.Replace(configContent, string.Format("http://{0}:{1}", server, port));
+            replaced = auditServerRegEx.Replace(replaced, string.Format("key=\"AuditServer\" value=\"{0}\"", server));
+            replaced = auditPortRegEx.Replace(replaced, string.Format("key=\"AuditPort\" value=\"{0}\"", port));
+            Regex serviceEndpointServerRegEx = new Regex("key=\"ServiceEndpointServer\" value=\"[a-zA-Z0-9]+\"");
+            replaced = serviceEndpointServerRegEx.Replace(replaced, string.Format("key=\"ServiceEndpointServer\" value=\"{0}\"", server));
+            Regex serviceEndpointPortRegEx = new Regex("key=\"ServiceEndpointPort\" value=\"[0-9]+\"");
+            replaced = serviceEndpointPortRegEx.Replace(replaced, string.Format("key=\"ServiceEndpointPort\" value=\"{0}\"", port));
             // Always reset to host/localhost, whatever server is given.
-            Regex insertEndpointRegEx6 = new Regex("servicePrincipalName value=\"host/[a-zA-Z0-9.]+\"");
-            replaced = insertEndpointRegEx6.Replace(replaced, string.Format("servicePrincipalName value=\"host/localhost\"", new object[0]));
+            Regex servicePrincipalNameRegEx = new Regex("servicePrincipalName value=\"host/[a-zA-Z0-9.]+\"");
+            replaced = servicePrincipalNameRegEx.Replace(replaced, string.Format("servicePrincipalName value=\"host/localhost\"", new object[0]));
             // The STS entries get the service host and port too, so one server/port pair sets both
             // the service and the STS entries.
             replaced = ReplaceSTSTags(replaced, server, port);
@@ -124,8 +124,8 @@ namespace SetupCustomAction
         {
             // Only a literal "<PathItem>.\" prefix is replaced. For example, "<PathItem>.\bin"
             // with path "C:\App\" becomes "<PathItem>C:\App\bin".
-            Regex insertEndpointRegEx = new Regex("\\<PathItem\\>\\.\\\\");
-            string replaced = insertEndpointRegEx.Replace(configContent, string.Format("<PathItem>{0}", path));
+            Regex pathItemRegEx = new Regex("\\<PathItem\\>\\.\\\\");
+            string replaced = pathItemRegEx.Replace(configContent, string.Format("<PathItem>{0}", path));
             return replaced;
         }
 
