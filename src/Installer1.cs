@@ -113,7 +113,7 @@ namespace SetupCustomAction
             replaced = serviceEndpointPortRegEx.Replace(replaced, string.Format("key=\"ServiceEndpointPort\" value=\"{0}\"", port));
             // Always reset to host/localhost, whatever server is given.
             Regex servicePrincipalNameRegEx = new Regex("servicePrincipalName value=\"host/[a-zA-Z0-9.]+\"");
-            replaced = servicePrincipalNameRegEx.Replace(replaced, string.Format("servicePrincipalName value=\"host/localhost\"", new object[0]));
+            replaced = servicePrincipalNameRegEx.Replace(replaced, "servicePrincipalName value=\"host/localhost\"");
             // The STS entries get the service host and port too, so one server/port pair sets both
             // the service and the STS entries.
             replaced = ReplaceSTSTags(replaced, server, port);
