@@ -125,8 +125,7 @@ namespace SetupCustomAction
             // Only a literal "<PathItem>.\" prefix is replaced. For example, "<PathItem>.\bin"
             // with path "C:\App\" becomes "<PathItem>C:\App\bin".
             Regex pathItemRegEx = new Regex("\\<PathItem\\>\\.\\\\");
-            string replaced = pathItemRegEx.Replace(configContent, string.Format("<PathItem>{0}", path));
-            return replaced;
+            return pathItemRegEx.Replace(configContent, string.Format("<PathItem>{0}", path));
         }
 
         public override void Uninstall(System.Collections.IDictionary savedState)
